@@ -1,0 +1,9 @@
+namespace PelteTor.Communication
+{
+    public class ProFileStatus
+    {
+        public ProFileStatus()
+        {
+        }
+    }
+}

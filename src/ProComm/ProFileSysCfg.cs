@@ -1,0 +1,9 @@
+namespace PelteTor.Communication
+{
+    public class ProFileSysCfg
+    {
+        public ProFileSysCfg()
+        {
+        }
+    }
+}
