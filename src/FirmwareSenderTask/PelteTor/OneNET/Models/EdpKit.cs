@@ -90,6 +90,9 @@ namespace OneNET.Models
             public ushort ds_id;
             public float f_data;
         }
+        public struct stDataTime
+        {
+        }
         #region PACKET
 
         public class UpdateInfoList//更新软件包列表[未实现]
