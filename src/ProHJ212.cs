@@ -921,8 +921,8 @@ namespace PelteTor.Communication
                 }
                 foreach (var item in _cfg.OtherServers)
                 {
-                    var str = sendData.Replace("MN=" + _cfg.ServerCfg.MN, "MN=" + item.MN).Replace("PW=" + _cfg.ServerCfg.Password, "PW=" + item.Password);
-                    var regStr = regData.Replace("MN=" + _cfg.ServerCfg.MN, "MN=" + item.MN).Replace("PW=" + _cfg.ServerCfg.Password, "PW=" + item.Password);
+                    var str = RePack(sendData.Replace("MN=" + _cfg.ServerCfg.MN, "MN=" + item.MN).Replace("PW=" + _cfg.ServerCfg.Password, "PW=" + item.Password));
+                    var regStr = RePack(regData.Replace("MN=" + _cfg.ServerCfg.MN, "MN=" + item.MN).Replace("PW=" + _cfg.ServerCfg.Password, "PW=" + item.Password));
                     try
                     {
                         TCPSendData(item.IP, item.Port, str, regStr);
@@ -955,18 +955,18 @@ namespace PelteTor.Communication
                         if (path != "" && Directory.Exists(path))
                         {
                             string[] files = Directory.GetFiles(path, "*.txt");
-                            SendCheckedFiles(files, _cfg.ServerCfg.IP, _cfg.ServerCfg.Port, _cfg.ServerCfg.MN, _cfg.ServerCfg.Password);
                             foreach (var item in _cfg.OtherServers)
                             {
                                 try
                                 {
-                                    SendCheckedFiles(files, item.IP, item.Port, item.MN, item.Password);
+                                    SendCheckedFiles(files, item.IP, item.Port, item.MN, item.Password, false);
                                 }
                                 catch (Exception ex)
                                 {
                                     Logger.Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
                                 }
                             }
+                            SendCheckedFiles(files, _cfg.ServerCfg.IP, _cfg.ServerCfg.Port, _cfg.ServerCfg.MN, _cfg.ServerCfg.Password);
                         }
                     }
                     catch (Exception ex)
@@ -1046,6 +1046,18 @@ namespace PelteTor.Communication
                 }
             }
             return crc.ToString("x").PadLeft(4, '0').ToUpper();
+        }
+        /// <summary>
+        /// 换了MN和密码的数据包重算长度和CRC
+        /// </summary>
+        private string RePack(string packet)
+        {
+            if (string.IsNullOrEmpty(packet))
+            {
+                return packet;
+            }
+            var data = packet.Substring(6, packet.TrimEnd('\r', '\n').Length - 10);
+            return "##" + data.Length.ToString().PadLeft(4, '0') + data + GetCrc(data) + "\r\n";
         }
         /// <summary>
         /// 日志中隐藏报文里的密码
@@ -1709,7 +1721,7 @@ namespace PelteTor.Communication
         }
 
 
-        private void SendCheckedFiles(string[] files, string ip, int port, string mn, string pswd)
+        private void SendCheckedFiles(string[] files, string ip, int port, string mn, string pswd, bool move = true)
         {
             try
             {
@@ -1765,7 +1777,8 @@ namespace PelteTor.Communication
                         }
                         fs.Close();
                         Logger.Log.Info("<<=====================" + files[i] + "全部发送完成！文件关闭。=====================>>");
-                        MoveFile(files[i]);
+                        if (move)
+                            MoveFile(files[i]);
                     }
                 }
                 if (_cfg.KeepConnect == false)
@@ -1814,7 +1827,7 @@ namespace PelteTor.Communication
                 }
             }
 
-            destPath = destPath + "\\" + fileName;
+            destPath = destPath + "/" + fileName;
 
             if (File.Exists(destPath))
             {
