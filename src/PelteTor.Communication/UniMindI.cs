@@ -337,7 +337,7 @@ namespace PelteTor.Communication
                 }
                 StateData state = Sqliter.GetInstance().GetStateData("SysCtrl");
                 PelteTor.DataDef.DeviceState ctDevState = PelteTor.DataDef.DeviceState.maintain;
-                if (state.StateId >= 0)
+                if (state?.StateId >= 0)
                 {
                     if (state.Date.AddHours(2).CompareTo(DateTime.Now) > 0)
                     {
@@ -347,7 +347,7 @@ namespace PelteTor.Communication
 
                 state = Sqliter.GetInstance().GetStateData("RunState");
                 RUNState ctRunState = RUNState.rs_stop;
-                if (state.StateId >= 0)
+                if (state?.StateId >= 0)
                 {
                     ctRunState = (RUNState)state.StateId;
                 }
@@ -381,7 +381,7 @@ namespace PelteTor.Communication
                     StateData longitude = Sqliter.GetInstance().GetStateData("longitude");
                     StateData latitude = Sqliter.GetInstance().GetStateData("latitude");
 
-                    if (longitude.StateId != -1 && latitude.StateId != -1)
+                    if ((longitude?.StateId ?? -1) != -1 && (latitude?.StateId ?? -1) != -1)
                     {
                         UniMStationLoc loc = new UniMStationLoc();
                         loc.longitude = PelteTor.Common.AConvert.ToDouble(longitude.StateText);
@@ -426,7 +426,7 @@ namespace PelteTor.Communication
                     forceRefresh = true;
                 }
 
-                if (forceRefresh)
+                if (forceRefresh && !string.IsNullOrWhiteSpace(_lastInsertDate))
                 {
                     if (!string.IsNullOrWhiteSpace(resultInsertData))
                     {
