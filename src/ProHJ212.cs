@@ -175,7 +175,7 @@ namespace PelteTor.Communication
         private Thread _threadRefreshData;
         public event EventHandler? DataChanged;
         private string LastDataTime = "";
-        private string LastOKSendDate = "";       //上一次发送成功的数据时间
+        private string LastOKSendDate = "";       //上一次发送成功的服务器、数据时间和CN
         static ProHJ212? _self = null;
         public static ProHJ212 GetInstance()
         {
@@ -467,6 +467,7 @@ namespace PelteTor.Communication
         }
         public void DataReUpload()
         {
+            lock (_socketLock)
             try
             {
                 if (socket212 == null)
@@ -840,9 +841,9 @@ namespace PelteTor.Communication
         }
         private void Thread_RefreshData()
         {
-            try
+            while (true)
             {
-                while (true)
+                try
                 {
                     Thread.Sleep(2000);
                     DataReUpload();
@@ -883,10 +884,10 @@ namespace PelteTor.Communication
                     }
                     Status.IsFirstTime = false;
                 }
-            }
-            catch (Exception ex)
-            {
-                Logger.Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
+                catch (Exception ex)
+                {
+                    Logger.Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
+                }
             }
         }
         public void PeriodSend(bool isAvg, string sendData = "", string regData = "")
@@ -1508,9 +1509,11 @@ namespace PelteTor.Communication
         /// </summary>
         public bool TCPSendWithoutWait(string ip, int port, string data)
         {
+            lock (_socketLock)
             try
             {
                 bool ret = true;
+                CloseOtherConnection(ip, port);
                 if (socket212 == null)
                 {
                     Logger.Log.Info("ProHJ212创建新的连接");
@@ -1582,11 +1585,25 @@ namespace PelteTor.Communication
         }
         //TCP发送数据
         Socket? socket212 = null;
+        //刷新线程与文件扫描线程共用socket212
+        private readonly object _socketLock = new object();
+        //保持连接时socket212可能连着另一台服务器，先断开再连接目标服务器
+        private void CloseOtherConnection(string ip, int port)
+        {
+            if (socket212 is { Connected: true, RemoteEndPoint: IPEndPoint ep } && (ep.Port != port || !Dns.GetHostAddresses(ip).Contains(ep.Address)))
+            {
+                socket212.Disconnect(true);
+                socket212.Dispose();
+                socket212 = null;
+            }
+        }
         public bool TCPSendData(string ip, int port, string data, string regdata)
         {
+            lock (_socketLock)
             try
             {
                 bool ret = true;
+                CloseOtherConnection(ip, port);
 
                 if (socket212 == null)
                 {
@@ -1620,9 +1637,10 @@ namespace PelteTor.Communication
                     int n = 0;
                     byte[] recbuff;
                     var msg = DeserializePackage(data);
-                    if (LastOKSendDate == (LastDataTime + ",CN=" + msg.CN) && _cfg.UnRepeat)
+                    var sendKey = ip + ":" + port + "," + msg.CPs.Find(a => a.StartsWith("DataTime=")) + ",CN=" + msg.CN;
+                    if (LastOKSendDate == sendKey && _cfg.UnRepeat)
                     {
-                        Logger.Log.Info(LastDataTime + "(CN=" + msg.CN + ")的数据已经发送成功,无需重复发送");
+                        Logger.Log.Info(sendKey + "的数据已经发送成功,无需重复发送");
                         return true;
                     }
                     if (!string.IsNullOrEmpty(regdata))
@@ -1659,7 +1677,7 @@ namespace PelteTor.Communication
                         socket212.Receive(recbuff);
                         str = System.Text.Encoding.Default.GetString(recbuff);
                         Logger.Log.Info("收到数据：" + HidePassword(str));
-                        LastOKSendDate = LastDataTime + ",CN=" + msg.CN;
+                        LastOKSendDate = sendKey;
                         var strs = str.Substring(6).Split(';');
                         if (strs != null && strs.Length > 0)
                         {
@@ -1723,8 +1741,10 @@ namespace PelteTor.Communication
 
         private void SendCheckedFiles(string[] files, string ip, int port, string mn, string pswd, bool move = true)
         {
+            lock (_socketLock)
             try
             {
+                CloseOtherConnection(ip, port);
                 if (socket212 == null)
                 {
                     socket212 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);

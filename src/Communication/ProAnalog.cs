@@ -979,10 +979,12 @@ namespace PelteTor.Communication
             if (info == null)
             {
                 Log.Error("read " + dataPath + "/Info.xml   Error");
+                return null;
             }
             if (info.List == null)
             {
                 Log.Error("read " + dataPath + "/Info.xml   no list");
+                return null;
             }
             for (int i = 0; i < info.List.Count; i++)
             {

@@ -413,6 +413,8 @@ namespace PelteTor.Communication
                 }
 
                 _isDataChanged = false;
+                //上传失败时退回，下次刷新重新上传
+                string sentInsertDate = _lastInsertDate;
                 if (string.IsNullOrWhiteSpace(_lastInsertDate))
                 {
                     _lastInsertDate = Sqliter.GetInstance().GetLastInsertDate();
@@ -444,7 +446,11 @@ namespace PelteTor.Communication
                     evt.deviceCode = Device.code;
                     evt.code = LocStation.code + "-" + Device.code + "-" + time.ToString("yyyyMMddHHmmss+08:00");
 
-                    UploadEvent(evt);
+                    if (!UploadEvent(evt))
+                    {
+                        _lastInsertDate = sentInsertDate;
+                        return false;
+                    }
 
                     Status.Datas.Clear();
                     foreach (DataRow row in dt.Rows)
@@ -503,7 +509,11 @@ namespace PelteTor.Communication
                     }
 
                   
-                    UploadDatas(Status.Datas);
+                    if (!UploadDatas(Status.Datas))
+                    {
+                        _lastInsertDate = sentInsertDate;
+                        return false;
+                    }
                     _isDataChanged = true;
                 }
             }

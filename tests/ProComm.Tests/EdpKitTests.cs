@@ -77,16 +77,16 @@ namespace ProComm.Tests
 
             // SAVEACK 0x90: flag 0x40 (message id follows), message id 7, result 1
             var ack = Buf(0x90, 0x04, 0x40, 0x00, 0x07, 0x01);
-            ushort msgId = 7;
+            ushort msgId = 0;
             byte result = 0;
             Assert.Equal(MSG_ID.SAVEACK, Kit.EdpPacketType(ref ack));
             Assert.Equal(0, Kit.UnpackSavedataAck(ref ack, ref msgId, ref result));
             Assert.Equal(7, msgId);
             Assert.Equal(1, result);
 
-            // a caller that sent no message id (0) has nothing to match the ack to
+            // message id 0 has no meaning
             ushort none = 0;
-            var ack2 = Buf(0x90, 0x04, 0x40, 0x00, 0x07, 0x01);
+            var ack2 = Buf(0x90, 0x04, 0x40, 0x00, 0x00, 0x01);
             Kit.EdpPacketType(ref ack2);
             Assert.Equal((int)ERROR_CODE.ERR_UNPACK_SAVEDATA_ACK, Kit.UnpackSavedataAck(ref ack2, ref none, ref result));
         }

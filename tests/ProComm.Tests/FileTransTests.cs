@@ -76,10 +76,10 @@ namespace ProComm.Tests
             var before = DateTime.Now;
             string file = NowFile(Export(ProFileType.NingBo, out _), "yyyyMMddHH'.txt'", before);
             string hour = DateTime.ParseExact(Path.GetFileNameWithoutExtension(file), "yyyyMMddHH", null).ToString("yyyy-MM-dd HH:00:00");
-            // ug/m3 = con * factor * 1000, then divided by the mg/m3 factor; flag 0 normal, 1 wrong, 3 not found
+            // ppb = ug/m3 divided by the mg/m3 factor, then ug/m3 = con * factor * 1000; flag 0 normal, 1 wrong, 3 not found
             Assert.Equal(new[] {
-                $"NB1,a1,{hour},1000.00000,500.00000,0",
-                $"NB1,b1,{hour},2400.00000,1200.00000,1",
+                $"NB1,a1,{hour},500.00000,1000.00000,0",
+                $"NB1,b1,{hour},1200.00000,2400.00000,1",
                 $"NB1,c1,{hour},0.00000,0.00000,3" }, Lines(file));
         }
 

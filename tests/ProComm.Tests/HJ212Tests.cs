@@ -105,6 +105,38 @@ namespace ProComm.Tests
         }
 
         [Fact]
+        public void KeptConnectionAndNoRepeatStillReachOtherServer()
+        {
+            Analysis("Benzene=1.25", "Toluene=2.5");
+            using var platform = new Hj212Server(0);
+            using var other = new Hj212Server(0);
+            var cfg = Cfg(platform.Port);
+            cfg.KeepConnect = true;
+            cfg.UnRepeat = true;
+            cfg.OtherServers.Add(new HJ212ServerCfg { IP = "127.0.0.1", Port = other.Port, MN = "MN0002", Password = "pw2" });
+            Start(cfg);
+
+            Assert.Contains(";PW=pw2;MN=MN0002;", Wait(other, "2011")[0]);
+            Assert.Contains(";PW=pw2;MN=MN0002;", Wait(other, "2061")[0]);
+            lock (platform.Received) Assert.DoesNotContain(platform.Received, p => p.Contains("MN=MN0002"));
+        }
+
+        [Fact]
+        public void RefreshGoesOnAfterDayDataFails()
+        {
+            string db = Analysis("Benzene=1.25");
+            using var platform = new Hj212Server(0);
+            var cfg = Cfg(platform.Port);
+            cfg.SendDayData = true;
+            Start(cfg);
+            Exec(db, "ALTER TABLE Result RENAME TO Result0"); // 刷新线程2秒后第一次读库：日数据出错
+            Thread.Sleep(5000);
+            Exec(db, "ALTER TABLE Result0 RENAME TO Result");
+
+            Assert.Contains("a25002-Rtd=1.25,a25002-Flag=N", Wait(platform, "2011")[0]);
+        }
+
+        [Fact]
         public void PlatformAskedHoursAreAnsweredAndSentAgain()
         {
             Analysis("Benzene=1.25", "Toluene=2.5");

@@ -144,6 +144,21 @@ namespace ProComm.Tests
         }
 
         [Fact]
+        public void ResultSentAgainAfterPlatformWasDown()
+        {
+            var uni = Start();
+            Workstation.Run(new[] { Db, _dir + "/run", "S1", "c1=1" });
+            Sqliter.GetInstance().Init(Db);
+            _server.Dispose();
+
+            Assert.False(uni.DataRefresh());
+
+            _server = new UniMindServer(UniMindComm.GetInstance().UsrCfg.Port, _dir + "/data.json");
+            Assert.True(uni.DataRefresh());
+            Assert.Equal(new[] { UniMindServer.EventAddUrl, UniMindServer.RecordAddUrl }, _server.Received.Select(r => r.Path));
+        }
+
+        [Fact]
         public void StationLocationSentWithUpdateLoc()
         {
             var uni = Start(updateLoc: true);

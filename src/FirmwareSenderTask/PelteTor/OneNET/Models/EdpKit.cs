@@ -600,10 +600,6 @@ namespace OneNET.Models
         {
             uint remain_len = 0;
             byte flag = 0;
-            if (msg_id == 0)
-            {	/* msg_id无实际意义 */
-                return (int)ERROR_CODE.ERR_UNPACK_SAVEDATA_ACK;
-            }
             if (ReadRemainlen(ref pkg, ref remain_len) != 0)
             {
                 return (int)ERROR_CODE.ERR_UNPACK_SAVEDATA_ACK;
@@ -616,6 +612,10 @@ namespace OneNET.Models
             {
                 if (ReadUint16(ref pkg, ref msg_id) != 0 || ReadByte(ref pkg, ref result) != 0)
                 {
+                    return (int)ERROR_CODE.ERR_UNPACK_SAVEDATA_ACK;
+                }
+                if (msg_id == 0)
+                {	/* msg_id无实际意义 */
                     return (int)ERROR_CODE.ERR_UNPACK_SAVEDATA_ACK;
                 }
             }

@@ -228,7 +228,12 @@ namespace PelteTor.Communication
                 string datafilepath = datas.Rows[0][18].ToString();
 
                 string templatePath = mConfig.GetRootPath() + "/UsrCfg/ProComm_FileUsrCfg_Agilent.xls";
-                string pp = ParseDataPath(usrCfg.FileFormat, datas) + ".D/";
+                string pp = ParseDataPath(usrCfg.FileFormat, datas);
+                if (pp == null)
+                {
+                    return false;
+                }
+                pp += ".D/";
                 Log.Info("File Agilent Redeal data from " + injectTime);
                 Log.Info("File Agilent Save to " + pp);
 

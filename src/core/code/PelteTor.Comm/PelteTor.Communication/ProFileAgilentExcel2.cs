@@ -56,7 +56,12 @@ namespace PelteTor.Communication
                 string signal = datas.Rows[0][7].ToString();
 
                 string vshortpath = mConfig.GetRootPath() + "/UsrCfg/ProComm_FileUsrCfg_Agilent2.xlsx";
-                string pp = ParseDataPath(usrCfg.FileFormat, datas) + ".D/";
+                string pp = ParseDataPath(usrCfg.FileFormat, datas);
+                if (pp == null)
+                {
+                    return false;
+                }
+                pp += ".D/";
                 Log.Info("File Agilent Redeal data from " + injectTime);
                 Log.Info("File Agilent Save to " + pp);
 

@@ -88,8 +88,8 @@ namespace PelteTor.Communication
                     string text = usrCfg.DeviceId + "," +
                                   usrCfg.DataList[i].Id + "," +
                                   DateTime.Now.ToString("yyyy-MM-dd HH:00:00") + "," +
-                                  item.RawCon.ToString("0.00000") + "," +
                                   conPPB.ToString("0.00000") + "," +
+                                  item.RawCon.ToString("0.00000") + "," +
                                   ((int)item.Flag).ToString();
                     sw.WriteLine(text);
                 }

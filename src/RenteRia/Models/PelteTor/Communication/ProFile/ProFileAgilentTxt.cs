@@ -104,10 +104,12 @@ namespace PelteTor.Communication
                 if (info == null)
                 {
                     Log.Error("read " + dataPath + "/Info.xml   Error");
+                    return false;
                 }
                 if (info.List == null)
                 {
                     Log.Error("read " + dataPath + "/Info.xml   no list");
+                    return false;
                 }
                 // 使用 组份选峰
                 for (int i = 0; i < info.List.Count; i++)
