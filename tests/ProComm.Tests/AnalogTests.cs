@@ -35,7 +35,7 @@ namespace ProComm.Tests
             {
                 File.WriteAllBytes(f.Key, f.Value);
             }
-            Directory.Delete(_dir, true);
+            HJ212Tests.DeleteDir(_dir);
         }
 
         void Edit<T>(string file, Action<T> edit) where T : class

@@ -22,9 +22,16 @@ namespace ProComm.Tests
         public void Dispose()
         {
             File.WriteAllBytes(CfgFile, _shipped);
-            if (Directory.Exists(_dir))
+            DeleteDir(_dir);
+        }
+
+        /// <summary>The refresh threads of earlier tests go on reading the database, and may create it again while its folder is deleted.</summary>
+        internal static void DeleteDir(string dir)
+        {
+            for (int i = 0; Directory.Exists(dir); i++)
             {
-                Directory.Delete(_dir, true);
+                try { Directory.Delete(dir, true); }
+                catch (IOException) when (i < 20) { Thread.Sleep(100); }
             }
         }
 

@@ -73,7 +73,7 @@ namespace ProComm.Tests
         public void Dispose()
         {
             _server?.Dispose();
-            Directory.Delete(_dir, true);
+            HJ212Tests.DeleteDir(_dir);
         }
 
         [Fact]
