@@ -230,10 +230,9 @@ namespace PelteTor.Communication
 
                     foreach (var c in _usrCfg.Slaves)
                     {
-                        IModule client = null;
                         var assem = typeof(ADAMMaster).Assembly;
                         c.Type = c.Type.Replace("DravobexLib.", "PelteTor.Modules.");
-                        client = assem.CreateInstance(c.Type) as IModule;
+                        IModule client = assem.CreateInstance(c.Type) as IModule;
                         ret = client.Init(mConfig.GetRootPath() + c.SysCfgFile, mConfig.GetRootPath() + c.UsrCfgFile);
                         if (ret)
                         {
@@ -530,11 +529,9 @@ namespace PelteTor.Communication
                     {
                         //更新数据
                         string name = dr[(int)ResultDef.DataName].ToString();
-                        double peak = AConvert.ToDouble(dr[(int)(IntegrationId.Peak)]);
                         double area = AConvert.ToDouble(dr[(int)(IntegrationId.Area)]);
                         double height = AConvert.ToDouble(dr[(int)(IntegrationId.Height)]);
                         double concentration = AConvert.ToDouble(dr[(int)(IntegrationId.Concentration)]);
-                        int EndRampId = AConvert.ToInt32(dr[(int)(ResultDef.EndRampId)].ToString());
                         foreach (var c in _status.Channels.FindAll(c => c.Cfg.CpdName == name))
                         {
                             if (c.Cfg.ValueType == AnalogValueType.Concentration)
@@ -988,8 +985,8 @@ namespace PelteTor.Communication
             }
             for (int i = 0; i < info.List.Count; i++)
             {
-                IntegResult datat = mConfig.XmlRead(dataPath + "/" + info.List[i].Peaks, typeof(IntegResult), false) as IntegResult;
-                result.List.AddRange(datat.List);
+                IntegResult peaks = mConfig.XmlRead(dataPath + "/" + info.List[i].Peaks, typeof(IntegResult), false) as IntegResult;
+                result.List.AddRange(peaks.List);
             }
             MtdValues methodRes = mConfig.XmlRead(dataPath + "/Method.xml", typeof(MtdValues), false) as MtdValues;
             string calibTablePath = dataPath + "/" + info.List[0].IntegCalibs;
@@ -1017,7 +1014,6 @@ namespace PelteTor.Communication
                 string input = fileName;//"wer[TimeS]3rds[Temp1]ei[ddFL]";
                 Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
                 MatchCollection mc = r.Matches(input);
-                StringBuilder sb = new StringBuilder();
 
                 foreach (var c in mc)
                 {
