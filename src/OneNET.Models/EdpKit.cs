@@ -207,7 +207,7 @@ namespace OneNET.Models
             pkg._read_pos++;
 
 
-            val = Convert.ToUInt16((Convert.ToUInt16((msb) << 8) + Convert.ToUInt16(lsb)));
+            val = Convert.ToUInt16((msb << 8) + lsb);
             return 0;
         }
         private int ReadUint32(ref EdpBuff pkg, ref UInt32 val)
@@ -235,8 +235,7 @@ namespace OneNET.Models
         private int ReadStr(ref EdpBuff pkg, ref string val)
         {
             UInt16 length = 0;
-            int iRet = 0;
-            iRet = ReadUint16(ref pkg, ref length);
+            int iRet = ReadUint16(ref pkg, ref length);
             if (0 != iRet)
             {
                 return iRet;
@@ -245,7 +244,7 @@ namespace OneNET.Models
             {
                 return -1;
             }
-            val = Encoding.UTF8.GetString(pkg._data, Convert.ToInt32(pkg._read_pos), Convert.ToInt32(length));
+            val = Encoding.UTF8.GetString(pkg._data, Convert.ToInt32(pkg._read_pos), length);
             pkg._read_pos += length;
             return 0;
         }
@@ -267,7 +266,7 @@ namespace OneNET.Models
                     return iRet;
                 }
 
-                len_val += (Convert.ToUInt32((Convert.ToInt32(encodedByte) & 127)) * mult);
+                len_val += (Convert.ToUInt32(encodedByte & 127) * mult);
                 mult *= 128;
                 if (++offset > 4)
                 {
@@ -360,7 +359,7 @@ namespace OneNET.Models
                 val = val / 128;
 
                 if (val > 0)
-                    encodedByte = Convert.ToByte(Convert.ToInt32(encodedByte) | 128);
+                    encodedByte = Convert.ToByte(encodedByte | 128);
 
                 buf._data[buf._write_pos++] = encodedByte;
                 count++;
@@ -403,7 +402,7 @@ namespace OneNET.Models
                 remain_len += (Convert.ToUInt32(data[pos]) & 127) * mult;
                 mult *= 128;
             }
-            while ((Convert.ToUInt32(data[pos]) & 128) != 0);
+            while ((data[pos] & 128) != 0);
             tmp_len = multiplier + remain_len;   // tmp_len 代表了整个帧长度
             if ((tmp_len) > data_len)  // 数据长度不够
             {
@@ -453,7 +452,7 @@ namespace OneNET.Models
             WriteStr(ref send, PROTOCOL_NAME);
             WriteByte(ref send, PROTOCOL_VERSION);//1 byte
                                                   /* 暂时不支持用户名 */
-            WriteByte(ref send, Convert.ToByte(0x40));//clean_session不关心保持上传
+            WriteByte(ref send, 0x40);//clean_session不关心保持上传
             WriteUint16(ref send, timeout);/* timeout : 0.5 - 1.5 * timeout */
             WriteStr(ref send, devid);/* Client_Identifier */
 
@@ -473,12 +472,12 @@ namespace OneNET.Models
             WriteByte(ref send, PROTOCOL_VERSION);	// 1字节
 
             /* 暂时不支持用户名，必须输入userid */
-            WriteByte(ref send, Convert.ToByte(0xC0));/* clean_session不关心保持上传 */
+            WriteByte(ref send, 0xC0);/* clean_session不关心保持上传 */
 
             /* 保活时间 */
-            WriteUint16(ref send, Convert.ToUInt16(0x80));
-            WriteByte(ref send, Convert.ToByte(0));/* 属性长度 */
-            WriteByte(ref send, Convert.ToByte(0));/* 不指定鉴权方式 */
+            WriteUint16(ref send, 0x80);
+            WriteByte(ref send, 0);/* 属性长度 */
+            WriteByte(ref send, 0);/* 不指定鉴权方式 */
             WriteStr(ref send, userid);/* Client_ID*/
             WriteStr(ref send, auth_info);/* 鉴权信息 */
             return send;
@@ -506,7 +505,7 @@ namespace OneNET.Models
             {
                 return (int)ERROR_CODE.ERR_UNPACK_CMDREQ;
             }
-            return (int)rtn;
+            return rtn;
         }
         #endregion
 
@@ -608,7 +607,7 @@ namespace OneNET.Models
             {
                 return (int)ERROR_CODE.ERR_UNPACK_SAVEDATA_ACK;
             }
-            if ((Convert.ToInt32(flag) & 64) != 0) // 包含message id
+            if ((flag & 64) != 0) // 包含message id
             {
                 if (ReadUint16(ref pkg, ref msg_id) != 0 || ReadByte(ref pkg, ref result) != 0)
                 {
@@ -684,7 +683,7 @@ namespace OneNET.Models
             {
                 return (int)ERROR_CODE.ERR_UNPACK_SAVED_TANSFLAG;
             }
-            if ((Convert.ToInt32(flag) & 128) != 0) 
+            if ((flag & 128) != 0) 
             {	/* 带有设备ID */
                 if (ReadStr(ref pkg, ref src_devid) != 0)
                 {
@@ -695,7 +694,7 @@ namespace OneNET.Models
             {
                 src_devid = "";
             }
-            if ((Convert.ToInt32(flag) & 64) != 0) 
+            if ((flag & 64) != 0) 
             {
                 if (ReadUint16(ref pkg, ref cur_msg_id) != 0)
                 {
