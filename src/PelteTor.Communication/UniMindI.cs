@@ -39,7 +39,6 @@ namespace PelteTor.Communication
             {
                 _syscfg = UniMindComm.GetInstance().SysCfg;
                 _usrcfg = UniMindComm.GetInstance().UsrCfg;
-                var list = _isDataChanged;
 
                 return true;
             }
@@ -455,7 +454,7 @@ namespace PelteTor.Communication
                     Status.Datas.Clear();
                     foreach (DataRow row in dt.Rows)
                     {
-                        string name = row[6].ToString();
+                        string name = row[(int)ResultDef.DataName].ToString();
                         if (string.IsNullOrEmpty(name))
                         {
                             continue;
@@ -469,9 +468,9 @@ namespace PelteTor.Communication
                             record.name = tgtIndex.name.Trim();
                             record.fullCode = LocStation.code + "-" + Device.code + "-" + tgtIndex.code;
                             record.eventCode = evt.code;
-                            record.reviewedValue = row[10].ToString();
+                            record.reviewedValue = row[(int)IntegrationId.Concentration].ToString();
                             record.originalValue = record.reviewedValue;
-                            record.recordStr1 = row[9].ToString();
+                            record.recordStr1 = row[(int)IntegrationId.Area].ToString();
                             record.recordStr2 = "";
                             record.recordStatus = AConvert.ToInt32(row[12].ToString());
                             record.buildDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss+08:00");
@@ -501,7 +500,7 @@ namespace PelteTor.Communication
                             record.recordStr2 = "";
                             record.recordStatus = data.StateId;
                             record.buildDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss+08:00");
-                            record.dataDate = time.ToString("yyyy-MM-ddTHH:mm:ss+08:00"); ;
+                            record.dataDate = time.ToString("yyyy-MM-ddTHH:mm:ss+08:00");
                             record.recordType = (0x00000000).ToString("X8");
 
                             Status.Datas.Add(record);
