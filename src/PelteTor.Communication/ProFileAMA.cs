@@ -97,14 +97,14 @@ namespace PelteTor.Communication
                 DateTime sampleDate= DateTime.Now;
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();
                     if (!string.IsNullOrEmpty(name))
                     {
-                        double conRaw = AConvert.ToDouble(datas.Rows[i][10].ToString());
+                        double conRaw = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
                         double conFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                         ResultFlag flag = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
-                        string sType = datas.Rows[i][2].ToString();
-                        sampleDate = Convert.ToDateTime(datas.Rows[i][4].ToString());
+                        string sType = datas.Rows[i][(int)ResultRecordId.SampleName].ToString();
+                        sampleDate = Convert.ToDateTime(datas.Rows[i][(int)ResultRecordId.BOTime].ToString());
                         conRaw = conRaw * conFactor * 1000;
 
                         if(sampleDate == lastDate)

@@ -223,26 +223,26 @@ namespace PelteTor.Communication
                     return false;
                 }
 
-                string sampleName = datas.Rows[0][2].ToString();
-                string injectTime = datas.Rows[0][4].ToString();
-                string datafilepath = datas.Rows[0][18].ToString();
+                string sampleName = datas.Rows[0][(int)ResultRecordId.SampleName].ToString();
+                string injectTime = datas.Rows[0][(int)ResultRecordId.BOTime].ToString();
+                string datafilepath = datas.Rows[0][(int)ResultRecordId.DataPath].ToString();
 
                 string templatePath = mConfig.GetRootPath() + "/UsrCfg/ProComm_FileUsrCfg_Agilent.xls";
-                string pp = ParseDataPath(usrCfg.FileFormat, datas);
-                if (pp == null)
+                string saveDir = ParseDataPath(usrCfg.FileFormat, datas);
+                if (saveDir == null)
                 {
                     return false;
                 }
-                pp += ".D/";
+                saveDir += ".D/";
                 Log.Info("File Agilent Redeal data from " + injectTime);
-                Log.Info("File Agilent Save to " + pp);
+                Log.Info("File Agilent Save to " + saveDir);
 
-                if (!Directory.Exists(pp))
+                if (!Directory.Exists(saveDir))
                 {
-                    Directory.CreateDirectory(pp);
+                    Directory.CreateDirectory(saveDir);
                 }
 
-                FileName = pp + usrCfg.FileData + ".xls";
+                FileName = saveDir + usrCfg.FileData + ".xls";
 
                 _excel = ExcelOper.Read(templatePath, out _ws, 1);
 
@@ -311,14 +311,14 @@ namespace PelteTor.Communication
                 double conSum = 0;
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();
-                    double conRaw = AConvert.ToDouble(datas.Rows[i][10].ToString());
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();
+                    double conRaw = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
                     double conNorm = AConvert.ToDouble(datas.Rows[i][13].ToString());
                     double conFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                     ResultFlag flag = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
                     if (string.IsNullOrEmpty(sampleName))
                     {
-                        sampleName = datas.Rows[i][2].ToString();
+                        sampleName = datas.Rows[i][(int)ResultRecordId.SampleName].ToString();
                     }
                     conRaw = conRaw * conFactor;
 

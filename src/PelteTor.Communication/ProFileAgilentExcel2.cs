@@ -50,30 +50,30 @@ namespace PelteTor.Communication
                     return false;
                 }
 
-                string sampleName = datas.Rows[0][2].ToString();
-                string injectTime = datas.Rows[0][4].ToString();
-                string datafilepath = datas.Rows[0][18].ToString();
+                string sampleName = datas.Rows[0][(int)ResultRecordId.SampleName].ToString();
+                string injectTime = datas.Rows[0][(int)ResultRecordId.BOTime].ToString();
+                string datafilepath = datas.Rows[0][(int)ResultRecordId.DataPath].ToString();
                 string signal = datas.Rows[0][7].ToString();
 
-                string vshortpath = mConfig.GetRootPath() + "/UsrCfg/ProComm_FileUsrCfg_Agilent2.xlsx";
-                string pp = ParseDataPath(usrCfg.FileFormat, datas);
-                if (pp == null)
+                string templatePath = mConfig.GetRootPath() + "/UsrCfg/ProComm_FileUsrCfg_Agilent2.xlsx";
+                string saveDir = ParseDataPath(usrCfg.FileFormat, datas);
+                if (saveDir == null)
                 {
                     return false;
                 }
-                pp += ".D/";
+                saveDir += ".D/";
                 Log.Info("File Agilent Redeal data from " + injectTime);
-                Log.Info("File Agilent Save to " + pp);
+                Log.Info("File Agilent Save to " + saveDir);
 
-                if (!Directory.Exists(pp))
+                if (!Directory.Exists(saveDir))
                 {
-                    Directory.CreateDirectory(pp);
+                    Directory.CreateDirectory(saveDir);
                 }
 
-                FileName = pp + usrCfg.FileData + ".xlsx";
+                FileName = saveDir + usrCfg.FileData + ".xlsx";
 
 
-                _excel = ExcelOper.Read(vshortpath, out _ws, 1);
+                _excel = ExcelOper.Read(templatePath, out _ws, 1);
 
                 if (_ws.LastRowNum < 2)
                 {
@@ -83,8 +83,8 @@ namespace PelteTor.Communication
                 MtdValues method = mConfig.XmlRead(datafilepath + "/Method.xml", typeof(MtdValues), false) as MtdValues;
                 DataInfo info = mConfig.XmlRead(datafilepath + "/Info.xml", typeof(DataInfo), false) as DataInfo;
 
-                int _ln = -1;
-                Dictionary<int, string> _hdListA = new Dictionary<int, string>();
+                int startRow = -1;
+                Dictionary<int, string> headers = new Dictionary<int, string>();
 
                 for (int i = 0; i < _ws.LastRowNum; i++)
                 {
@@ -124,7 +124,7 @@ namespace PelteTor.Communication
                     }
                     else if (val0.Contains("名称"))
                     {
-                        _ln = i + 1;
+                        startRow = i + 1;
                         for (int j = 0; j < 50; j++)
                         {
                             if (_ws.GetRow(i).GetCell(j) != null)
@@ -132,7 +132,7 @@ namespace PelteTor.Communication
                                 string hdr = _ws.GetRow(i).GetCell(j).StringCellValue;
                                 if (!string.IsNullOrWhiteSpace(hdr))
                                 {
-                                    _hdListA[j] = hdr;
+                                    headers[j] = hdr;
                                 }
                             }
                         }
@@ -152,9 +152,8 @@ namespace PelteTor.Communication
                     }
                 }
 
-                ResultRecord record = new ResultRecord();
-                double areaSum = 0;
-                if (_ln < 0)
+                double conSum = 0;
+                if (startRow < 0)
                 {
                     return false;
                 }
@@ -162,25 +161,23 @@ namespace PelteTor.Communication
                 int num = 0;
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();
                     if(!usrCfg.ShowUnknownPeak && string.IsNullOrEmpty(name))
                     {
                         continue;
                     }
 
-                    double aa = AConvert.ToDouble(datas.Rows[i][8].ToString());
-                    double bb = AConvert.ToDouble(datas.Rows[i][9].ToString());
-                    double cc = AConvert.ToDouble(datas.Rows[i][10].ToString());
-                    double dd = AConvert.ToDouble(datas.Rows[i][13].ToString());
-                    double ee = AConvert.ToDouble(datas.Rows[i][15].ToString());
-                    ResultFlag ti = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
+                    double rt = AConvert.ToDouble(datas.Rows[i][8].ToString());
+                    double area = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Area].ToString());
+                    double con = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
+                    double unitFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
 
-                    double factor = bb == 0 ? 0 : cc / bb;
-                    cc = cc * ee;
+                    double factor = area == 0 ? 0 : con / area;
+                    con = con * unitFactor;
 
-                    IRow row = _ws.CreateRow(num + _ln);
+                    IRow row = _ws.CreateRow(num + startRow);
 
-                    foreach(var p in _hdListA)
+                    foreach(var p in headers)
                     {
                         if(p.Value.Contains("名称"))
                         {
@@ -188,7 +185,7 @@ namespace PelteTor.Communication
                         }
                         if ( p.Value.Contains("保留时间"))
                         {
-                            row.CreateCell(p.Key).SetCellValue(aa.ToString("0.000"));
+                            row.CreateCell(p.Key).SetCellValue(rt.ToString("0.000"));
                         }
                         else if (p.Value.Contains("响应因子"))
                         {
@@ -196,16 +193,16 @@ namespace PelteTor.Communication
                         }
                         else if (p.Value.Contains("峰面积"))
                         {
-                            row.CreateCell(p.Key).SetCellValue(bb.ToString("0.000"));
+                            row.CreateCell(p.Key).SetCellValue(area.ToString("0.000"));
                         }
                         else if (p.Value.Contains("含量"))
                         {
-                            row.CreateCell(p.Key).SetCellValue(cc.ToString("0.000"));
+                            row.CreateCell(p.Key).SetCellValue(con.ToString("0.000"));
 
                         }
                         else if (p.Value.Contains("浓度"))
                         {
-                            row.CreateCell(p.Key).SetCellValue(cc.ToString("0.000"));
+                            row.CreateCell(p.Key).SetCellValue(con.ToString("0.000"));
                         }
                         else if (p.Value.Contains("组"))
                         {
@@ -213,17 +210,17 @@ namespace PelteTor.Communication
                         }
                     }
 
-                    areaSum += cc;
+                    conSum += con;
                     num++;
                 }
                 if (num>0)
                 {
-                    IRow row = _ws.CreateRow(num + _ln);
-                    foreach (var p in _hdListA)
+                    IRow row = _ws.CreateRow(num + startRow);
+                    foreach (var p in headers)
                     {
                         if (p.Value.Contains("含量"))
                         {
-                            row.CreateCell(p.Key).SetCellValue(areaSum.ToString("0.000"));
+                            row.CreateCell(p.Key).SetCellValue(conSum.ToString("0.000"));
                             row.CreateCell(p.Key-1).SetCellValue("总和");
                         }
                     }

@@ -66,23 +66,23 @@ namespace PelteTor.Communication
                 int count = 1;
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();              // 物质名称
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();              // 物质名称
                     ResultItem item = new ResultItem();
-                    double raw = AConvert.ToDouble(datas.Rows[i][10].ToString());
-                    double para = AConvert.ToDouble(datas.Rows[i][15].ToString());
+                    double raw = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
+                    double conFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                     ResultFlag flag = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
                     if (string.IsNullOrEmpty(sampleName))
                     {
-                        sampleName = datas.Rows[i][2].ToString();
+                        sampleName = datas.Rows[i][(int)ResultRecordId.SampleName].ToString();
                     }
                     if (string.IsNullOrEmpty(dataPath))
                     {
-                        dataPath = datas.Rows[i][18].ToString();
+                        dataPath = datas.Rows[i][(int)ResultRecordId.DataPath].ToString();
                     }
 
-                    raw = raw * para * 1000;
+                    raw = raw * conFactor * 1000;
                     item.RT = AConvert.ToDouble(datas.Rows[i][8].ToString());
-                    item.Area = AConvert.ToDouble(datas.Rows[i][9].ToString());
+                    item.Area = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Area].ToString());
                     item.PeakT = datas.Rows[i][12].ToString();
                     item.Name = name;
                     item.RawCon = raw;
@@ -91,7 +91,7 @@ namespace PelteTor.Communication
                 }
                 if (datas.Rows.Count > 0)
                 {
-                    record.Time = datas.Rows[0][4].ToString();
+                    record.Time = datas.Rows[0][(int)ResultRecordId.BOTime].ToString();
                 }
                 else
                 {
@@ -141,7 +141,6 @@ namespace PelteTor.Communication
                     string strSource = fileName;
                     Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
                     MatchCollection results = r.Matches(strSource);
-                    StringBuilder sb = new StringBuilder();
                     foreach (Match item in results)
                     {
                         string temp = item.Value.Trim(new char[] { '[', ']' });
@@ -167,10 +166,10 @@ namespace PelteTor.Communication
                 // 测量
                 int max_name_len = 10;
                 int max_RT_len = 7;
-                int max_width_len = 5;
-                int max_area_len = 7;
+                int max_type_len = 5;
+                int max_width_len = 7;
                 int max_height_len = 12;
-                int max_parea_len = 12;
+                int max_area_len = 12;
                 int max_raw_len = 8;
                 int max_raw_con = 10;
                 foreach (var item in peaks.List)
@@ -187,9 +186,9 @@ namespace PelteTor.Communication
                     {
                         max_height_len = GetLenWithChinese(item.height.ToString("0.00000")) + 1;
                     }
-                    if (GetLenWithChinese(item.area.ToString("0.00000")) + 1 > max_parea_len)
+                    if (GetLenWithChinese(item.area.ToString("0.00000")) + 1 > max_area_len)
                     {
-                        max_parea_len = GetLenWithChinese(item.area.ToString("0.00000")) + 1;
+                        max_area_len = GetLenWithChinese(item.area.ToString("0.00000")) + 1;
                     }
                 }
                 sw.Write("数据文件: " + dataPath + "\r\n");
@@ -220,9 +219,9 @@ namespace PelteTor.Communication
                     string LineStr1_Type = "";
                     LineStr1_Type += FormatTitle("峰", max_name_len + 1);
                     LineStr1_Type += FormatTitle("保留时间", max_RT_len + 1);
-                    LineStr1_Type += FormatTitle("类型", max_width_len + 1);
-                    LineStr1_Type += FormatTitle("峰宽", max_area_len + 1);
-                    LineStr1_Type += FormatTitle("峰面积", max_parea_len + 1);
+                    LineStr1_Type += FormatTitle("类型", max_type_len + 1);
+                    LineStr1_Type += FormatTitle("峰宽", max_width_len + 1);
+                    LineStr1_Type += FormatTitle("峰面积", max_area_len + 1);
                     LineStr1_Type += FormatTitle("峰高", max_height_len + 1);
                     LineStr1_Type += FormatTitle("峰面积", max_raw_len + 1);
                     if (profile.ShowAmount)
@@ -232,9 +231,9 @@ namespace PelteTor.Communication
                     string LineStr2_Unit = "";
                     LineStr2_Unit += FormatTitle("#", max_name_len + 1);
                     LineStr2_Unit += FormatTitle("[min] ", max_RT_len + 1);
-                    LineStr2_Unit += FormatTitle("   ", max_width_len + 1);
-                    LineStr2_Unit += FormatTitle("[min] ", max_area_len + 1);
-                    LineStr2_Unit += FormatTitle("[pA*s] ", max_parea_len + 1);
+                    LineStr2_Unit += FormatTitle("   ", max_type_len + 1);
+                    LineStr2_Unit += FormatTitle("[min] ", max_width_len + 1);
+                    LineStr2_Unit += FormatTitle("[pA*s] ", max_area_len + 1);
                     LineStr2_Unit += FormatTitle("[pA]", max_height_len + 1);
                     LineStr2_Unit += FormatTitle("% ", max_raw_len + 1);
                     LineStr2_Unit += FormatTitle("  ", max_raw_con + 1);
@@ -242,9 +241,9 @@ namespace PelteTor.Communication
                     string title_type = "";
                     title_type += AddStr("-", max_name_len) + "|";
                     title_type += AddStr("-", max_RT_len) + "|";
+                    title_type += AddStr("-", max_type_len) + "|";
                     title_type += AddStr("-", max_width_len) + "|";
                     title_type += AddStr("-", max_area_len) + "|";
-                    title_type += AddStr("-", max_parea_len) + "|";
                     title_type += AddStr("-", max_height_len) + "|";
                     title_type += AddStr("-", max_raw_len) + "|";
                     if (profile.ShowAmount)
@@ -298,24 +297,24 @@ namespace PelteTor.Communication
                         RT = " " + RT;
                     }
                     string type = $"BB";
-                    while (type.Length < max_width_len)
+                    while (type.Length < max_type_len)
                     {
                         type = " " + type;
                     }
-                    string area = peaks.List[i].width.ToString("0.0000");
+                    string width = peaks.List[i].width.ToString("0.0000");
+                    while (width.Length < max_width_len)
+                    {
+                        width = " " + width;
+                    }
+                    string area = peaks.List[i].area.ToString("E5").Replace("E+00", "e").Replace("E-00", "e-");
                     while (area.Length < max_area_len)
                     {
                         area = " " + area;
-                    }
-                    string height = peaks.List[i].area.ToString("E5").Replace("E+00", "e").Replace("E-00", "e-");
-                    while (height.Length < max_parea_len)
+                    }//峰面积
+                    string height = peaks.List[i].height.ToString("E5").Replace("E+00", "e").Replace("E-00", "e-");
+                    while (height.Length < max_height_len)
                     {
                         height = " " + height;
-                    }//峰面积
-                    string parea = peaks.List[i].height.ToString("E5").Replace("E+00", "e").Replace("E-00", "e-");
-                    while (parea.Length < max_height_len)
-                    {
-                        parea = " " + parea;
                     }//峰高
                     string xcon = (peaks.List[i].area * 100 / sum_area).ToString("0.00000");
                     xconsum += peaks.List[i].area * 100 / sum_area;
@@ -332,15 +331,15 @@ namespace PelteTor.Communication
                     {
                         newxcon = "";
                     }
-                    sw.Write($"{name} {RT} {type} {area} {height} {parea} {xcon} {newxcon}\r\n");
+                    sw.Write($"{name} {RT} {type} {width} {area} {height} {xcon} {newxcon}\r\n");
                 }
                 string totalstr = "总量 :";
                 totalstr += AddStr(" ", max_name_len - 6 + 1);
                 totalstr += AddStr(" ", max_RT_len + 1);
+                totalstr += AddStr(" ", max_type_len + 1);
                 totalstr += AddStr(" ", max_width_len + 1);
-                totalstr += AddStr(" ", max_area_len + 1);
                 string totala = sum_area.ToString("E5").Replace("E+00", "e").Replace("E-00", "e-");
-                while (totala.Length < max_parea_len)
+                while (totala.Length < max_area_len)
                 {
                     totala = " " + totala;
                 }

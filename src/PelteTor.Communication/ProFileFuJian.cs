@@ -37,15 +37,15 @@ namespace PelteTor.Communication
                 string sampleName = "";
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();
                     if (!string.IsNullOrEmpty(name))
                     {
-                        double conRaw = AConvert.ToDouble(datas.Rows[i][10].ToString());
+                        double conRaw = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
                         double conFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                         ResultFlag flag = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
                         if(string.IsNullOrEmpty(sampleName))
                         {
-                            sampleName = datas.Rows[i][2].ToString();
+                            sampleName = datas.Rows[i][(int)ResultRecordId.SampleName].ToString();
                         }
                         conRaw = conRaw * conFactor * 1000;
                         ResultItem item = new ResultItem();
@@ -58,7 +58,7 @@ namespace PelteTor.Communication
 
                 if (datas.Rows.Count > 0)
                 {
-                    record.Time = datas.Rows[0][4].ToString();
+                    record.Time = datas.Rows[0][(int)ResultRecordId.BOTime].ToString();
                 }
                 else
                 {

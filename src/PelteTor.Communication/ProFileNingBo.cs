@@ -55,10 +55,10 @@ namespace PelteTor.Communication
                 ResultRecord record = new ResultRecord();
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();
                     if (!string.IsNullOrEmpty(name))
                     {
-                        double conRaw = AConvert.ToDouble(datas.Rows[i][10].ToString());
+                        double conRaw = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
                         double conFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                         ResultFlag flag = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
                         conRaw = conRaw * conFactor * 1000;

@@ -73,23 +73,23 @@ namespace PelteTor.Communication
                 int count = 1;
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string name = datas.Rows[i][6].ToString();              // 物质名称
+                    string name = datas.Rows[i][(int)ResultDef.DataName].ToString();              // 物质名称
                     ResultItem item = new ResultItem();
-                    double raw = AConvert.ToDouble(datas.Rows[i][10].ToString());
-                    double para = AConvert.ToDouble(datas.Rows[i][15].ToString());
+                    double raw = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
+                    double conFactor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                     ResultFlag flag = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
                     if (string.IsNullOrEmpty(sampleName))
                     {
-                        sampleName = datas.Rows[i][2].ToString();
+                        sampleName = datas.Rows[i][(int)ResultRecordId.SampleName].ToString();
                     }
                     if (string.IsNullOrEmpty(dataPath))
                     {
-                        dataPath = datas.Rows[i][18].ToString();
+                        dataPath = datas.Rows[i][(int)ResultRecordId.DataPath].ToString();
                     }
 
-                    raw = raw * para * 1000;
+                    raw = raw * conFactor * 1000;
                     item.RT = AConvert.ToDouble(datas.Rows[i][8].ToString());
-                    item.Area = AConvert.ToDouble(datas.Rows[i][9].ToString());
+                    item.Area = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Area].ToString());
                     item.PeakT = datas.Rows[i][12].ToString();
                     item.Name = name;
                     item.RawCon = raw;
@@ -98,7 +98,7 @@ namespace PelteTor.Communication
                 }
                 if (datas.Rows.Count > 0)
                 {
-                    record.Time = datas.Rows[0][4].ToString();
+                    record.Time = datas.Rows[0][(int)ResultRecordId.BOTime].ToString();
                 }
                 else
                 {
@@ -147,7 +147,6 @@ namespace PelteTor.Communication
                     string strSource = fileName;
                     Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
                     MatchCollection results = r.Matches(strSource);
-                    StringBuilder sb = new StringBuilder();
                     foreach (Match item in results)
                     {
                         string temp = item.Value.Trim(new char[] { '[', ']' });

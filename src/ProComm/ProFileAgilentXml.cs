@@ -22,28 +22,28 @@ namespace PelteTor.Communication
 
                 for (int i = 0; i < datas.Rows.Count; i++)
                 {
-                    string pName = datas.Rows[i][6].ToString();
+                    string pName = datas.Rows[i][(int)ResultDef.DataName].ToString();
                     if (string.IsNullOrEmpty(pName))
                     {
                         continue;
                     }
                     ResultItem ri = new ResultItem();
-                    double rawCon = AConvert.ToDouble(datas.Rows[i][10].ToString());
+                    double rawCon = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Concentration].ToString());
                     double normCon = AConvert.ToDouble(datas.Rows[i][13].ToString());
                     double factor = AConvert.ToDouble(datas.Rows[i][15].ToString());
                     ResultFlag rf = (ResultFlag)AConvert.ToInt32(datas.Rows[i][17].ToString());
                     if (string.IsNullOrEmpty(name))
                     {
-                        name = datas.Rows[i][2].ToString();
+                        name = datas.Rows[i][(int)ResultRecordId.SampleName].ToString();
                     }
                     if (string.IsNullOrEmpty(path))
                     {
-                        path = datas.Rows[i][18].ToString();
+                        path = datas.Rows[i][(int)ResultRecordId.DataPath].ToString();
                     }
                     //转化单位 ug/L
                     rawCon = rawCon * factor * 1000;
                     ri.RT = AConvert.ToDouble(datas.Rows[i][8].ToString());
-                    ri.Area = AConvert.ToDouble(datas.Rows[i][9].ToString());
+                    ri.Area = AConvert.ToDouble(datas.Rows[i][(int)IntegrationId.Area].ToString());
                     ri.PeakT = datas.Rows[i][12].ToString();
                     ri.Name = pName;
                     ri.RawCon = rawCon;
@@ -53,7 +53,7 @@ namespace PelteTor.Communication
                 }
                 if (datas.Rows.Count > 0)
                 {
-                    rr.Time = datas.Rows[0][4].ToString();
+                    rr.Time = datas.Rows[0][(int)ResultRecordId.BOTime].ToString();
                 }
                 else
                 {
@@ -137,36 +137,35 @@ namespace PelteTor.Communication
                     csr.Results.Items.Add(group);
                 }
 
-                string name1 = cfg.FileFormat;
-                if (string.IsNullOrWhiteSpace(name1))
+                string fileName = cfg.FileFormat;
+                if (string.IsNullOrWhiteSpace(fileName))
                 {
-                    name1 = "Air_[yyyyMMddHHmm]";
+                    fileName = "Air_[yyyyMMddHHmm]";
                 }
 
-                if (name1.Contains("[S]"))
+                if (fileName.Contains("[S]"))
                 {
-                    name1 = name1.Replace("[S]", name);
+                    fileName = fileName.Replace("[S]", name);
                 }
 
-                if (name1.Contains("[M]"))
+                if (fileName.Contains("[M]"))
                 {
-                    name1 = name1.Replace("[M]", mtds.Name);
+                    fileName = fileName.Replace("[M]", mtds.Name);
                 }
 
-                if (name1.Contains("["))
+                if (fileName.Contains("["))
                 {
                     string pattern = @"\[.*?\]";
-                    string str = name1;
+                    string str = fileName;
                     Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
                     MatchCollection matches = regex.Matches(str);
-                    StringBuilder builder = new StringBuilder();
                     foreach (Match match in matches)
                     {
                         string time = match.Value.Trim(new char[] { '[', ']' });
-                        name1 = name1.Replace("[" + time + "]", dateTime.ToString(time));
+                        fileName = fileName.Replace("[" + time + "]", dateTime.ToString(time));
                     }
                 }
-                FileName = DataPath + "/" + name1 + ".xml";
+                FileName = DataPath + "/" + fileName + ".xml";
                 Log.Info("将" + csr.SampleInformation.InjectionDateTime + "的数据存入" + FileName);
                 return XmlWrite(FileName, csr);
             }
