@@ -224,7 +224,6 @@ namespace PelteTor.Communication
         {
             try
             {
-                var state = Status;
                 var db = Sqliter.GetInstance();
                 Status.DataChannels = db.GetChannelsFromDateRange(DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 if (Status.DataChannels.Count == 0)
@@ -492,9 +491,8 @@ namespace PelteTor.Communication
                     }
                 }
                 var recbuff = new byte[socket212.Available];
-                string str = "";
                 socket212.Receive(recbuff);
-                str = System.Text.Encoding.Default.GetString(recbuff);
+                string str = System.Text.Encoding.Default.GetString(recbuff);
                 Logger.Log.Info($"收到数据：{HidePassword(str)}");
                 var msg = DeserializePackage(str);
                 if (msg == null)
@@ -509,20 +507,19 @@ namespace PelteTor.Communication
                 {
                     return;
                 }
-                var cp = msg.CPs.Find((a) => { return a.Contains("BeginTime="); });
-                if (cp == null)
+                var beginCp = msg.CPs.Find((a) => { return a.Contains("BeginTime="); });
+                if (beginCp == null)
                 {
                     return;
                 }
-                var ep = msg.CPs.Find((a) => { return a.Contains("EndTime="); });
-                if (ep == null)
+                var endCp = msg.CPs.Find((a) => { return a.Contains("EndTime="); });
+                if (endCp == null)
                 {
                     return;
                 }
-                var starttime = DateTime.ParseExact(cp.Replace("BeginTime=", ""), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
-                var endtime = DateTime.ParseExact(ep.Replace("EndTime=", ""), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                var starttime = DateTime.ParseExact(beginCp.Replace("BeginTime=", ""), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                var endtime = DateTime.ParseExact(endCp.Replace("EndTime=", ""), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
                 var time1 = starttime;
-                int repeatsend = 0;
                 TCPSendWithoutWait(_cfg.ServerCfg.IP, _cfg.ServerCfg.Port, GetQnRtnString(_cfg.ServerCfg.MN, _cfg.ServerCfg.Password, QnRtnValue.PREPARE_EXECUTE));
                 Thread.Sleep(1000);
                 while (time1 <= endtime)
@@ -541,7 +538,6 @@ namespace PelteTor.Communication
                     {
                         break;
                     }
-                    repeatsend++;
                 }
                 Thread.Sleep(1000);
                 TCPSendWithoutWait(_cfg.ServerCfg.IP, _cfg.ServerCfg.Port, GetExeRtnString(_cfg.ServerCfg.MN, _cfg.ServerCfg.Password, ExeRtnValue.EXECUTE_SUCCESS));
@@ -564,7 +560,7 @@ namespace PelteTor.Communication
             var datas = query.GetRecord(dt.AddHours(-2), dt, 0, 1000, true);
             foreach (DataRow row in datas.Rows)
             {
-                string name = row[6].ToString();
+                string name = row[(int)ResultDef.DataName].ToString();
                 if (string.IsNullOrEmpty(name))
                 {
                     continue;
@@ -578,9 +574,9 @@ namespace PelteTor.Communication
                 {
                     continue;
                 }
-                item.Value = AConvert.ToDouble(row[10].ToString());
-                item.AvgValue = AConvert.ToDouble(row[10].ToString());
-                item.Time = row[4].ToString();
+                item.Value = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
+                item.AvgValue = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
+                item.Time = row[(int)ResultRecordId.BOTime].ToString();
                 if (AConvert.ToInt32(row[17].ToString()) == (int)ResultFlag.WRONG)
                 {
                     item.Flag = HJ212DataFlag.C;
@@ -611,7 +607,7 @@ namespace PelteTor.Communication
             var datas = query.GetAvgHourRecord(dt.AddHours(-1), dt, 0, 100);
             foreach (DataRow row in datas.Rows)
             {
-                string name = row[6].ToString();
+                string name = row[(int)ResultDef.DataName].ToString();
                 if (string.IsNullOrEmpty(name))
                 {
                     continue;
@@ -625,9 +621,9 @@ namespace PelteTor.Communication
                 {
                     continue;
                 }
-                item.Value = AConvert.ToDouble(row[10].ToString());
-                item.AvgValue = AConvert.ToDouble(row[10].ToString());
-                item.Time = row[4].ToString();
+                item.Value = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
+                item.AvgValue = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
+                item.Time = row[(int)ResultRecordId.BOTime].ToString();
                 if (AConvert.ToInt32(row[17].ToString()) == (int)ResultFlag.WRONG)
                 {
                     item.Flag = HJ212DataFlag.C;
@@ -664,7 +660,7 @@ namespace PelteTor.Communication
                         if (sdata == null)
                             continue;
                         item.Value = item.AvgValue = AConvert.ToDouble(sdata.StateText);
-                        var state = (DataState)(AConvert.ToInt32(sdata.StateId));
+                        var state = (DataState)sdata.StateId;
                         item.Flag = state switch
                         {
                             DataState.FAULT => HJ212DataFlag.D,
@@ -683,7 +679,7 @@ namespace PelteTor.Communication
         {
             foreach (DataRow row in datas.Rows)
             {
-                string name = row[6].ToString();
+                string name = row[(int)ResultDef.DataName].ToString();
                 if (string.IsNullOrEmpty(name))
                 {
                     continue;
@@ -697,13 +693,13 @@ namespace PelteTor.Communication
                 {
                     if (item.DataType == HJ212ItemType.Area)
                     {
-                        item.Value = AConvert.ToDouble(row[9].ToString());
+                        item.Value = AConvert.ToDouble(row[(int)IntegrationId.Area].ToString());
                     }
                     else
                     {
-                        item.Value = AConvert.ToDouble(row[10].ToString());
+                        item.Value = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
                     }
-                    item.Time = row[4].ToString();
+                    item.Time = row[(int)ResultRecordId.BOTime].ToString();
                     if (AConvert.ToInt32(row[17].ToString()) == (int)ResultFlag.WRONG)
                     {
                         item.Flag = HJ212DataFlag.C;
@@ -719,7 +715,7 @@ namespace PelteTor.Communication
             {
                 if (datas.Rows.Count > 0)
                 {
-                    sampleNameItem.StringValue = datas.Rows[0][2].ToString();
+                    sampleNameItem.StringValue = datas.Rows[0][(int)ResultRecordId.SampleName].ToString();
                     sampleNameItem.Flag = HJ212DataFlag.N;
                 }
             }
@@ -771,7 +767,7 @@ namespace PelteTor.Communication
                         var datas = Sqliter.GetInstance().GetAvgHourRecord(dt.AddHours(-1.5), DateTime.Now.AddHours(-0.5), 0, 1000);
                         foreach (DataRow row in datas.Rows)
                         {
-                            string name = row[6].ToString();
+                            string name = row[(int)ResultDef.DataName].ToString();
                             if (string.IsNullOrEmpty(name))
                             {
                                 continue;
@@ -782,7 +778,7 @@ namespace PelteTor.Communication
                                 continue;
                             }
 
-                            item.AvgValue = AConvert.ToDouble(row[10].ToString());
+                            item.AvgValue = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
                         }
                     }
                     UpdateDataFromStateTables();
@@ -1028,15 +1024,15 @@ namespace PelteTor.Communication
         }
         //生成CRC校验码
 
-        private string GetCrc(string _data)
+        private string GetCrc(string data)
         {
             int crc = 0xFFFF;
             int poly = 0xA001;
             int ch = 0;
 
-            for (int i = 0; i < _data.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
-                ch = Convert.ToInt32(_data[i]);
+                ch = Convert.ToInt32(data[i]);
                 crc = (crc >> 8) & 255;
                 crc ^= ch;
                 for (int x = 0; x < 8; x++)
@@ -1280,7 +1276,7 @@ namespace PelteTor.Communication
             var datas = query.GetAvgHourRecord(time.AddDays(-1), time, 0, 100);
             foreach (DataRow row in datas.Rows)
             {
-                string name = row[6].ToString();
+                string name = row[(int)ResultDef.DataName].ToString();
                 if (string.IsNullOrEmpty(name))
                 {
                     continue;
@@ -1294,9 +1290,9 @@ namespace PelteTor.Communication
                 {
                     continue;
                 }
-                item.Value = AConvert.ToDouble(row[10].ToString());
-                item.AvgValue = AConvert.ToDouble(row[10].ToString());
-                item.Time = row[4].ToString();
+                item.Value = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
+                item.AvgValue = AConvert.ToDouble(row[(int)IntegrationId.Concentration].ToString());
+                item.Time = row[(int)ResultRecordId.BOTime].ToString();
                 if (AConvert.ToInt32(row[17].ToString()) == (int)ResultFlag.WRONG)
                 {
                     item.Flag = HJ212DataFlag.C;
@@ -1672,10 +1668,9 @@ namespace PelteTor.Communication
                     if (socket212.Available > 0)
                     {
                         recbuff = new byte[socket212.Available];
-                        string str = "";
                         string qn_reced = "";
                         socket212.Receive(recbuff);
-                        str = System.Text.Encoding.Default.GetString(recbuff);
+                        string str = System.Text.Encoding.Default.GetString(recbuff);
                         Logger.Log.Info("收到数据：" + HidePassword(str));
                         LastOKSendDate = sendKey;
                         var strs = str.Substring(6).Split(';');
@@ -1774,10 +1769,10 @@ namespace PelteTor.Communication
                         FileStream fs = new FileStream(files[i], FileMode.Open);//可以是其他重载方法
                         StreamReader sr = new StreamReader(fs, Encoding.Default);
                         Logger.Log.Info("<<=====================发送文件：" + files[i] + "=====================>>");
-                        regData = sr.ReadLine();
-                        while (regData != null)
+                        var line = sr.ReadLine();
+                        while (line != null)
                         {
-                            var s = GetT212DataPac(regData, mn, pswd, _cfg.SendAvgData);
+                            var s = GetT212DataPac(line, mn, pswd, _cfg.SendAvgData);
                             Logger.Log.Info("发送数据：" + HidePassword(s));
                             socket212.Send(System.Text.Encoding.Default.GetBytes(s));
                             Logger.Log.Info("数据发送成功");
@@ -1793,7 +1788,7 @@ namespace PelteTor.Communication
                                 Logger.Log.Info("收到数据：" + HidePassword(System.Text.Encoding.Default.GetString(recbuff)));
                             }
 
-                            regData = sr.ReadLine();
+                            line = sr.ReadLine();
                         }
                         fs.Close();
                         Logger.Log.Info("<<=====================" + files[i] + "全部发送完成！文件关闭。=====================>>");
@@ -1828,10 +1823,9 @@ namespace PelteTor.Communication
         /// </summary>
         private void MoveFile(string file)
         {
-            string destPath = "";
             string fileName = Path.GetFileName(file);
 
-            destPath = mConfig.GetRootPath() + "/SendedFile";
+            string destPath = mConfig.GetRootPath() + "/SendedFile";
 
             if (!Directory.Exists(destPath))
             {
