@@ -344,8 +344,12 @@ namespace PelteTor.Communication
                             {
                                 item.AvgValue = ReadDataFromAddr(item.ModbusId, item.AddrAvgValue);
                             }
-                            catch
-                            { }
+                            catch (Exception ex)
+                            {
+                                Logger.Log.Error($"Read AvgValue {item.Name} from Modbus {item.ModbusId}:{item.AddrAvgValue} Error");
+                                Logger.Log.Error(ex);
+                                continue;
+                            }
                             try
                             {
                                 var flag = AConvert.ToInt32(master.ReadHoldingRegisters(item.ModbusId, item.AddrFlag, 1)[0]);
@@ -364,8 +368,11 @@ namespace PelteTor.Communication
                                     }
                                 }
                             }
-                            catch
-                            { }
+                            catch (Exception ex)
+                            {
+                                Logger.Log.Error($"Read Flag {item.Name} from Modbus {item.ModbusId}:{item.AddrFlag} Error");
+                                Logger.Log.Error(ex);
+                            }
 
                         }
                     }
@@ -1766,7 +1773,7 @@ namespace PelteTor.Communication
                     }
                     for (int i = 0; i < files.Length; i++)
                     {
-                        FileStream fs = new FileStream(files[i], FileMode.Open);//可以是其他重载方法
+                        using FileStream fs = new FileStream(files[i], FileMode.Open);//可以是其他重载方法
                         StreamReader sr = new StreamReader(fs, Encoding.Default);
                         Logger.Log.Info("<<=====================发送文件：" + files[i] + "=====================>>");
                         var line = sr.ReadLine();
@@ -1776,6 +1783,7 @@ namespace PelteTor.Communication
                             Logger.Log.Info("发送数据：" + HidePassword(s));
                             socket212.Send(System.Text.Encoding.Default.GetBytes(s));
                             Logger.Log.Info("数据发送成功");
+                            n = 0;
                             while (n < 3000 && socket212.Available < 10)
                             {
                                 n++;
