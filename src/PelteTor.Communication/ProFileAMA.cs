@@ -25,7 +25,7 @@ namespace PelteTor.Communication
         private void GetLastInfo()
         {
 
-            lastIndex = 1;
+            lastIndex = 0;
             StreamReader sr = null;
             try
             {
@@ -153,8 +153,9 @@ namespace PelteTor.Communication
                 return true;
 
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
                 return false;
             }
             finally

@@ -214,7 +214,7 @@ namespace PelteTor.Communication
                 sw.Write("信号 1: FID1 A, 前部信号\r\n");
 
                 string LineStr1_Type = "";
-                    LineStr1_Type += FormatTitle("峰", max_name_len);
+                    LineStr1_Type += FormatTitle("峰", max_name_len + 1);
                     LineStr1_Type += FormatTitle("保留时间", max_RT_len + 1);
                     LineStr1_Type += FormatTitle("类型", 5);
                     LineStr1_Type += FormatTitle("峰宽", max_width_len + 1);
