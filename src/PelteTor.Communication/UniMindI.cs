@@ -87,6 +87,7 @@ namespace PelteTor.Communication
                 if (Device == null)
                 {
                     Log.Error("仪器列表中不包含当前设备" + _usrcfg.DevCode);
+                    return false;
                 }
                 else
                 {
