@@ -503,7 +503,7 @@ namespace OneNET.Models
             }
             if (pkg._read_pos != pkg._write_pos)
             {
-                return (int)ERROR_CODE.ERR_UNPACK_CMDREQ;
+                return (int)ERROR_CODE.ERR_UNPACK_CONNRESP_REMAIN;
             }
             return rtn;
         }
@@ -791,7 +791,7 @@ namespace OneNET.Models
             }
             if (pkg._read_pos != pkg._write_pos)
             {
-                return (int)ERROR_CODE.ERR_UNPACK_CMDREQ;
+                return (int)ERROR_CODE.ERR_UNPACK_PING_REMAIN;
             }
             return 0;
         }
